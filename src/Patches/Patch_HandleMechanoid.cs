@@ -54,6 +54,8 @@ namespace WVCGolemLocksCompat.Patches
             var method = AccessTools.Method(lockUtilType, "HandleMechanoid");
             if (method == null)
                 Log.Warning("[CP Locks+WVC Golems] HandleMechanoid patch: method not found.");
+            else
+                Log.Message("[CP Locks+WVC Golems] HandleMechanoid patch targeting: Locks.LockUtility.HandleMechanoid");
             return method;
         }
 
