@@ -184,7 +184,7 @@ namespace WVCGolemLocksCompat
             catch (Exception ex)
             {
                 Log.ErrorOnce($"[CP Locks+WVC Golems] Exception reading golem controller: {ex.Message}",
-                              ex.GetHashCode());
+                              "CPLocksWVC.GolemController".GetHashCode());
             }
 
             // Also reached when Build found the comp type but no bond member.

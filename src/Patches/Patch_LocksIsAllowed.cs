@@ -84,7 +84,7 @@ namespace WVCGolemLocksCompat.Patches
                 catch (Exception ex)
                 {
                     // Any exception from the call is logged and leaves the denial in place.
-                    Log.ErrorOnce($"[CP Locks+WVC Golems] Exception in IsAllowed re-check: {ex.Message}", ex.GetHashCode());
+                    Log.ErrorOnce($"[CP Locks+WVC Golems] Exception in IsAllowed re-check: {ex.Message}", "CPLocksWVC.IsAllowedRecheck".GetHashCode());
                 }
             }
         }
