@@ -31,8 +31,8 @@ namespace WVCGolemLocksCompat
         /// Both stay null when no loaded assembly defines the golem comp, and in that case every
         /// public method answers false or null.
         /// </summary>
-        private static Type  _compGolemType     = null;
-        private static Type  _compPropsGolem    = null;
+        private static Type  _compGolemType      = null;
+        private static Type  _compPropsGolemType = null;
         /// <summary>
         /// After Build, at most one of _bondField and _bondProp is non-null.
         /// </summary>
@@ -73,10 +73,10 @@ namespace WVCGolemLocksCompat
                 {
                     // Both types are read from the same assembly, and the loop stops at the first
                     // assembly that defines CompGolem. If that assembly lacks
-                    // CompProperties_Golem, _compPropsGolem stays null and RaceIsWVCGolem returns
-                    // false for every race.
-                    _compGolemType  = asm.GetType("WVC_XenotypesAndGenes.CompGolem");
-                    _compPropsGolem = asm.GetType("WVC_XenotypesAndGenes.CompProperties_Golem");
+                    // CompProperties_Golem, _compPropsGolemType stays null and RaceIsWVCGolem
+                    // returns false for every race.
+                    _compGolemType      = asm.GetType("WVC_XenotypesAndGenes.CompGolem");
+                    _compPropsGolemType = asm.GetType("WVC_XenotypesAndGenes.CompProperties_Golem");
                     if (_compGolemType != null) break;
                 }
                 catch { /* skip unloadable assemblies */ }
@@ -138,10 +138,10 @@ namespace WVCGolemLocksCompat
             Build();
 
             // Look for CompProperties_Golem in the race's comp list.
-            if (_compPropsGolem != null && raceDef?.comps != null)
+            if (_compPropsGolemType != null && raceDef?.comps != null)
             {
                 // IsInstanceOfType also matches subclasses of the golem comp properties type.
-                if (raceDef.comps.Any(cp => _compPropsGolem.IsInstanceOfType(cp)))
+                if (raceDef.comps.Any(cp => _compPropsGolemType.IsInstanceOfType(cp)))
                     return true;
             }
 

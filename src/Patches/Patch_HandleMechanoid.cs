@@ -39,8 +39,8 @@ namespace WVCGolemLocksCompat.Patches
         /// </summary>
         private static PropertyInfo _mechDoorProp;
         private static PropertyInfo _colonistDoorProp;
-        private static PropertyInfo _onlyMechanitors;
-        private static PropertyInfo _colonistAny;
+        private static PropertyInfo _onlyMechanitorsProp;
+        private static PropertyInfo _colonistAnyProp;
         private static PropertyInfo _allowedPawnsProp;
 
         static MethodBase TargetMethod()
@@ -71,15 +71,15 @@ namespace WVCGolemLocksCompat.Patches
             if (!GolemHelper.IsWVCGolem(pawn)) return;
 
             EnsureReflected(respectedState);
-            // _onlyMechanitors is null when MechanoidDoor or its property could not be found, so
+            // _onlyMechanitorsProp is null when MechanoidDoor or its property could not be found, so
             // none of the checks below can run.
-            if (_onlyMechanitors == null) return; // reflection failed
+            if (_onlyMechanitorsProp == null) return; // reflection failed
 
             object mechDoor = _mechDoorProp?.GetValue(respectedState);
             if (mechDoor == null) return;
 
             // The value is unboxed to bool, and a null value counts as false.
-            bool onlyMechs = (bool)(_onlyMechanitors.GetValue(mechDoor) ?? false);
+            bool onlyMechs = (bool)(_onlyMechanitorsProp.GetValue(mechDoor) ?? false);
             if (!onlyMechs) return; // any mech is fine, vanilla already handles it
 
             object colonistDoor = _colonistDoorProp?.GetValue(respectedState);
@@ -87,7 +87,7 @@ namespace WVCGolemLocksCompat.Patches
 
             // When the colonist side allows any colonist, the golem passes without any controller
             // lookup.
-            bool colonistAny = (bool)(_colonistAny?.GetValue(colonistDoor) ?? false);
+            bool colonistAny = (bool)(_colonistAnyProp?.GetValue(colonistDoor) ?? false);
             if (colonistAny)
             {
                 __result = true;
@@ -127,14 +127,14 @@ namespace WVCGolemLocksCompat.Patches
                 Type mechDoorType = _mechDoorProp?.PropertyType;
                 if (mechDoorType != null)
                 {
-                    _onlyMechanitors = mechDoorType.GetProperty("OnlyMechanitorsMechs",
+                    _onlyMechanitorsProp = mechDoorType.GetProperty("OnlyMechanitorsMechs",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                 }
 
                 Type colDoorType = _colonistDoorProp?.PropertyType;
                 if (colDoorType != null)
                 {
-                    _colonistAny      = colDoorType.GetProperty("Any",
+                    _colonistAnyProp  = colDoorType.GetProperty("Any",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
                     _allowedPawnsProp = colDoorType.GetProperty("AllowedPawns",
                         BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
@@ -142,7 +142,7 @@ namespace WVCGolemLocksCompat.Patches
 
                 Log.Message($"[CP Locks+WVC Golems] LockState reflection OK. " +
                             $"MechanoidDoor={_mechDoorProp?.Name}, ColonistDoor={_colonistDoorProp?.Name}, " +
-                            $"OnlyMechanitors={_onlyMechanitors?.Name}, ColonistAny={_colonistAny?.Name}, " +
+                            $"OnlyMechanitors={_onlyMechanitorsProp?.Name}, ColonistAny={_colonistAnyProp?.Name}, " +
                             $"AllowedPawns={_allowedPawnsProp?.Name}");
             }
             catch (Exception ex)
