@@ -6,6 +6,7 @@
  * per-pawn work; this class decides only whether they get installed.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
@@ -81,7 +82,7 @@ namespace WVCGolemLocksCompat
             // The additions go into whatever object the property returns. If the property yields
             // anything other than a List<PawnKindDef>, the as-cast gives null and the error below
             // is logged.
-            var mechKinds = mechKindsProp.GetValue(null) as System.Collections.Generic.List<PawnKindDef>;
+            var mechKinds = mechKindsProp.GetValue(null) as List<PawnKindDef>;
             if (mechKinds == null)
             {
                 Log.Error("[CP Locks+WVC Golems] LockUtility.MechKinds returned null.");

@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using HarmonyLib;
 using RimWorld;
@@ -101,7 +102,7 @@ namespace WVCGolemLocksCompat.Patches
             // The controller is compared with the default equality comparer. If AllowedPawns is
             // missing, is not an IEnumerable<Pawn>, or lacks the controller, the denial stands.
             var allowed = _allowedPawnsProp?.GetValue(colonistDoor) as IEnumerable<Pawn>;
-            if (allowed != null && System.Linq.Enumerable.Contains(allowed, controller))
+            if (allowed != null && allowed.Contains(controller))
                 __result = true;
         }
 
